@@ -238,7 +238,7 @@ namespace RensaTia
         {
             // Unregister while the handle still exists, because the hotkey is bound to it.
             Native.UnregisterHotKey(hk.Handle, HOTKEY);
-            hk.DestroyHandle();
+            try { hk.DestroyHandle(); } catch (InvalidCastException) { }   // Mono は NativeWindow だけの窓を壊すと投げる
             tray.Visible = false;
             tray.Dispose();
             base.ExitThreadCore();
@@ -297,7 +297,7 @@ namespace RensaTia
     class HotkeyWindow : NativeWindow
     {
         public Action OnHotkey;
-        public HotkeyWindow() { CreateHandle(new CreateParams()); }
+        public HotkeyWindow() { CreateHandle(new CreateParams { Caption = "" }); }
         /// <summary>
         /// 0x0312 is WM_HOTKEY.
         /// </summary>
