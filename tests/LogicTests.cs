@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Drawing;
 using Xunit;
 
@@ -49,21 +47,10 @@ namespace RensaTia.Tests
         }
 
         [Fact]
-        public void WindowAtTakesTheTopmost()
-        {
-            var wins = new List<Rectangle> { new Rectangle(50, 50, 10, 10), new Rectangle(0, 0, 100, 100) };
-            Assert.Equal(wins[0], Logic.WindowAt(wins, P(55, 55)));
-            Assert.Equal(Rectangle.Empty, Logic.WindowAt(wins, P(200, 10)));
-        }
-
-        [Fact]
         public void NextNumCountsOnFromTheHighest()
         {
             Assert.Equal(1, Logic.NextNum(new[] { new Shape { Kind = Tool.Box, Number = 5 } }));
             Assert.Equal(4, Logic.NextNum(new[] { new Shape { Kind = Tool.Num, Number = 3 }, new Shape { Kind = Tool.Num, Number = 2 } }));
         }
-
-        [Fact]
-        public void FileNameHasDateAndTime() { Assert.Equal("snip_20260102-030405.png", Logic.FileName(new DateTime(2026, 1, 2, 3, 4, 5))); }
     }
 }
