@@ -160,18 +160,19 @@ namespace RensaTia
         void Deliver(Done d, Bitmap bmp)
         {
             // Another process can hold the clipboard open, so a failed copy gets one retry after
-            // 150 ms, and a second failure is ignored. Saving still goes ahead.
-            try { Clipboard.SetImage(bmp); } catch (Exception) { Thread.Sleep(150); try { Clipboard.SetImage(bmp); } catch (Exception) { } }
+            // 150 ms, and a second failure is told in the balloon. Saving still goes ahead.
+            bool ok = true;
+            try { Clipboard.SetImage(bmp); } catch (Exception) { Thread.Sleep(150); try { Clipboard.SetImage(bmp); } catch (Exception) { ok = false; } }
             if (d == Done.Save)
             {
                 Directory.CreateDirectory(OutDir);
                 lastFile = Path.Combine(OutDir, Logic.FileName(DateTime.Now));
                 bmp.Save(lastFile, ImageFormat.Png);
-                Balloon("保存しました（コピーもしました）。ここを押すとフォルダを開きます");
+                Balloon(ok ? "保存しました（コピーもしました）。ここを押すとフォルダを開きます" : "保存しました（コピーはできませんでした）。ここを押すとフォルダを開きます");
                 return;
             }
             lastFile = null;
-            Balloon("コピーしました。そのまま貼り付けできます");
+            Balloon(ok ? "コピーしました。そのまま貼り付けできます" : "コピーできませんでした");
         }
 
         void Balloon(string t)
