@@ -132,8 +132,7 @@ namespace RensaTia
                             // bitmap coordinates; adding the virtual screen origin stores it in
                             // screen coordinates. With a monitor at X -1920, bitmap X 100 becomes
                             // -1820.
-                            Rectangle r = form.Selection; r.Offset(vs.Location);
-                            lastSel = r;
+                            lastSel = form.Selection; lastSel.Offset(vs.Location);
                         }
                         // The range tool is never remembered, so the next grab starts with Box
                         // when Range was last in use.
