@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Drawing.Text;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -298,9 +296,6 @@ namespace RensaTia
     {
         public Action OnHotkey;
         public HotkeyWindow() { CreateHandle(new CreateParams { Caption = "" }); }
-        /// <summary>
-        /// 0x0312 is WM_HOTKEY.
-        /// </summary>
-        protected override void WndProc(ref Message m) { if (m.Msg == 0x0312 && OnHotkey != null) OnHotkey(); base.WndProc(ref m); }
+        protected override void WndProc(ref Message m) { if (m.Msg == 0x0312 /*WM_HOTKEY*/ && OnHotkey != null) OnHotkey(); base.WndProc(ref m); }
     }
 }
