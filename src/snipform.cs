@@ -187,7 +187,7 @@ namespace RensaTia
             g.SmoothingMode = SmoothingMode.None;
             g.DrawRectangle(Pens.White, r);
             int[] xs = { r.Left, r.Left + r.Width / 2, r.Right }, ys = { r.Top, r.Top + r.Height / 2, r.Bottom };
-            foreach (int x in xs) foreach (int y in ys) if (x != xs[1] || y != ys[1]) g.FillRectangle(Brushes.White, x - 4, y - 4, 8, 8);
+            foreach (int x in xs) foreach (int y in ys) if (x != xs[1] || y != ys[1]) g.FillRectangle(Brushes.White, x - Logic.HANDLE / 2, y - Logic.HANDLE / 2, Logic.HANDLE, Logic.HANDLE);
         }
 
         // 書いたものを描く（画面にも仕上がりにも、同じように）
